@@ -342,7 +342,7 @@ namespace ARKModule
                 WriteLine("doexit");
                 State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
             }
-            else if (ApplicationProcess == null)
+            else if (ApplicationProcess == null || ApplicationProcess.HasExited)
             {
                 State = ApplicationState.Stopped;
                 return;
