@@ -78,6 +78,7 @@ namespace ARKModule.Tests
                 host.App.Restart();
                 await Host.Until(() => host.App.State == ApplicationState.Ready && host.App.ApplicationProcess != first);
                 Assert.True(first.HasExited);
+                Assert.Contains(host.App.GetConsoleEntries(), e => e.Type == "Console" && e.Contents == "World Saved");
             });
             Assert.True(host.App.ApplicationProcess.HasExited);
 
