@@ -10,7 +10,7 @@ namespace ARKModule
     {
         public class ServerSettings : SettingSectionStore
         {
-            [WebSettingAttribute("Player Limit", "The maxmimum number of players that can join the server", friendlyNameKey: "MaxPlayers")]
+            [WebSetting("Player Limit", "The maxmimum number of players that can join the server", friendlyNameKey: "MaxPlayers")]
             [ProvisionSetting("Player Limit", Default = 10)]
             public int PlayerLimit = 10;
 
