@@ -92,7 +92,7 @@ namespace ARKModule
         private string GenerateStartupArguments()
         {
             return string.Join("?", module.ARKConfig.Sections
-                .SelectMany(s => (IDictionary<string, object>)s.Value.GetTaggedValues())
+                .SelectMany(s => s.Value.GetTaggedValues())
                 .Concat(module.ARKConfig.Server.CustomSettings.Select(kvp => { return new KeyValuePair<string, object>(kvp.Key, kvp.Value); }))
                 .Where(kvp => !string.IsNullOrWhiteSpace(kvp.Value.ToString()))
                 .Select(kvp => $"{kvp.Key}={kvp.Value}"));
@@ -233,7 +233,7 @@ namespace ARKModule
         /// <returns>True if the ARK Server is installed, false otherwise</returns>
         public bool IsGameServerInstalled()
         {
-            var location = System.IO.Path.Combine(System.IO.Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString()), SRCDSAppPath[module.os]);
+            var location = System.IO.Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), SRCDSAppPath[module.os]);
             return System.IO.File.Exists(location);
 
         }
@@ -242,7 +242,6 @@ namespace ARKModule
         {
             var appLocation = System.IO.Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), SRCDSAppPath[module.os]);
             var workingDir = System.IO.Path.GetDirectoryName(appLocation);
-            var appID = currentApp.ID;
 
             var mapName = module.ARKConfig.Server.MapName;
             if (!System.IO.File.Exists(appLocation))
@@ -430,7 +429,7 @@ namespace ARKModule
                 user.Tags.Add("REMOVE");
             }
 
-            foreach (string newLine in Lines.Select(n => n.TrimEnd()))
+            foreach (string newLine in Lines)
             {
                 if (newLine == "No Players Connected")
                     continue;
