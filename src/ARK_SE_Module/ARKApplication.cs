@@ -22,11 +22,11 @@ namespace ARKModule
         private SourceRconClient rcon;
         RunningTask CurrentTask;
 
-        private readonly Dictionary<SupportedOS, string> SRCDSAppPath = new Dictionary<SupportedOS, string> {
+        private readonly Dictionary<SupportedOS, string> ServerExecutablePath = new Dictionary<SupportedOS, string> {
             { SupportedOS.Windows, @"ShooterGame\Binaries\Win64\ShooterGameServer.exe" },
             { SupportedOS.Linux, @"ShooterGame/Binaries/Linux/ShooterGameServer" },
         };
-        string RandomRCONPassword = "";
+        string RCONPassword = "";
 
         CancellationToken updateCancelToken;
         CancellationTokenSource tokenSource;
@@ -165,7 +165,7 @@ namespace ARKModule
 
                 CancellationTokenSource currentStartupCancel = new CancellationTokenSource();
 
-                await rcon.Connect(targetIp, module.ARKConfig.Network.RCONPort, RandomRCONPassword, currentStartupCancel.Token);
+                await rcon.Connect(targetIp, module.ARKConfig.Network.RCONPort, RCONPassword, currentStartupCancel.Token);
 
                 await Task.Delay(500);
 
@@ -196,7 +196,7 @@ namespace ARKModule
 
                 StartUpdateInterval(updateCancelToken);
 
-                SendCommand("enablecheats " + RandomRCONPassword);
+                SendCommand("enablecheats " + RCONPassword);
 
                 module.log.Info($"Startup completed in {serverStartupTime}");
                 module.log.Info($"RCON connection successful.");
@@ -233,14 +233,14 @@ namespace ARKModule
         /// <returns>True if the ARK Server is installed, false otherwise</returns>
         public bool IsGameServerInstalled()
         {
-            var location = System.IO.Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), SRCDSAppPath[module.os]);
+            var location = System.IO.Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), ServerExecutablePath[module.os]);
             return System.IO.File.Exists(location);
 
         }
 
         private void SetupProcess()
         {
-            var appLocation = System.IO.Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), SRCDSAppPath[module.os]);
+            var appLocation = System.IO.Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), ServerExecutablePath[module.os]);
             var workingDir = System.IO.Path.GetDirectoryName(appLocation);
 
             var mapName = module.ARKConfig.Server.MapName;
@@ -250,12 +250,12 @@ namespace ARKModule
                 return;
             }
 
-            RandomRCONPassword = String.IsNullOrWhiteSpace(module.ARKConfig.Server.ServerAdminPassword) ?
+            RCONPassword = String.IsNullOrWhiteSpace(module.ARKConfig.Server.ServerAdminPassword) ?
                 GenerateRandomPassword() :
                 module.ARKConfig.Server.ServerAdminPassword;
 
             List<string> startupArgs = new List<string>();
-            startupArgs.Add($"\"{mapName}?listen?RCONEnabled=True?RCONServerGameLogBuffer=600?ServerAdminPassword={RandomRCONPassword}?{GenerateStartupArguments()}\"");
+            startupArgs.Add($"\"{mapName}?listen?RCONEnabled=True?RCONServerGameLogBuffer=600?ServerAdminPassword={RCONPassword}?{GenerateStartupArguments()}\"");
             startupArgs.Add(module.ARKConfig.Server.EnableBattlEye ? "-UseBattlEye" : "-NoBattlEye");
             if (module.ARKConfig.Server.EnableCrossPlay) { startupArgs.Add("-crossplay"); }
             if (module.ARKConfig.Server.EpicOnly) { startupArgs.Add("-epiconly"); }
